@@ -1,4 +1,3 @@
-using CertificateStore;
 using Xunit;
 
 namespace CertificateStore.Tests
