@@ -46,21 +46,21 @@ namespace CertificateStoreCSharp
 
             try
             {
-                aCertificate.GetRSAPrivateKey().ToString();
+                using (var key = aCertificate.GetRSAPrivateKey()) key.ToString();
                 result = true;
             }
             catch (Exception)
             {
                 try
                 {
-                    aCertificate.GetECDsaPrivateKey().ToString();
+                    using (var key = aCertificate.GetECDsaPrivateKey()) key.ToString();
                     result = true;
                 }
                 catch (Exception)
                 {
                     try
                     {
-                        aCertificate.GetDSAPrivateKey().ToString();
+                        using (var key = aCertificate.GetDSAPrivateKey()) key.ToString();
                         result = true;
                     }
                     catch (Exception)
