@@ -116,14 +116,14 @@ namespace CertificateStoreCSharp
             X509Store storeMachine = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             storeMachine.Open(OpenFlags.ReadOnly);
             
-            X509Certificate2Collection collection1 = storeUser.Certificates;
+            X509Certificate2Collection allCertificates = storeUser.Certificates;
             // User-store certificates are added before machine-store ones, so a serial number
             // present in both is taken from the user store.
-            collection1.AddRange(storeMachine.Certificates);
+            allCertificates.AddRange(storeMachine.Certificates);
 
-            _WriteLog(String.Format("GetCertificate - {0} Certificates found!", collection1.Count));
+            _WriteLog(String.Format("GetCertificate - {0} Certificates found!", allCertificates.Count));
 
-            foreach (X509Certificate2 aktCertificate in collection1)
+            foreach (X509Certificate2 aktCertificate in allCertificates)
             {
                 var commonName = aktCertificate.GetNameInfo(X509NameType.SimpleName, true);
 
