@@ -33,7 +33,7 @@ namespace CertificateStore.CSharp
                     {
                         // NonPublic is included, so private instance properties of the source can
                         // also be read.
-                        PropertyInfo sourceProperty = sourceType.GetProperty(@targetProperty.Name,
+                        PropertyInfo sourceProperty = sourceType.GetProperty(targetProperty.Name,
                             BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public |
                             BindingFlags.NonPublic | BindingFlags.ExactBinding);
                         if (sourceProperty != null)
