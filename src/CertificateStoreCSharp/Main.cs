@@ -167,7 +167,6 @@ namespace CertificateStoreCSharp
 
                 if (isValid)
                 {
-                    isValid = false;
                     isValid = aktCertificate.Issuer.IndexOf("CN=", StringComparison.OrdinalIgnoreCase) >= 0;
                 }
 
